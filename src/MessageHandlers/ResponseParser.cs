@@ -94,7 +94,7 @@ namespace RATCommunication.MessageHandlers
                 deviceStatus.BatteryVoltage = BitConverter.ToSingle(data.ToArray(), serialNumberLength+3);
 
                 // gsm signal strength
-                deviceStatus.GSMSignalStrength = (short)data[serialNumberLength + 6];
+                deviceStatus.GSMSignalStrength = (short)data[serialNumberLength + 7];
 
                 return true;
             }
