@@ -149,6 +149,11 @@ namespace RATCommunication.DataLink
                     {
                         _errorOccured?.Invoke(this, new ErrorEventArgs(ex));
                     }
+                    catch (ObjectDisposedException)
+                    {
+                        // The port of this read was closed; a reopened port has its own read chain.
+                        return;
+                    }
                     
                     // Starts the next read only after this one completes, so reads never overlap.
                     handleReading();
