@@ -66,7 +66,8 @@ namespace RATCommunication.DataLink
             _dataReceived -= OnDataReceived;
             _errorOccured -= OnErrorOccured;
 
-            _serialPort.BaseStream.Close();
+            if (_serialPort.IsOpen)
+                _serialPort.BaseStream.Close();
         }
 
         public bool Open()
@@ -75,7 +76,7 @@ namespace RATCommunication.DataLink
             {
                 if (_serialPort.IsOpen)
                 {
-                    _serialPort.Close();
+                    Close();
                     // Gives the driver time to release the port before it is reopened.
                     Task.Delay(500).Wait();
                 }
@@ -108,7 +109,7 @@ namespace RATCommunication.DataLink
         private void OnErrorOccured(object sender, ErrorEventArgs e)
         {
             // stop running data query
-            _serialPort.Close();
+            Close();
         }
 
         private void OnDataReceived(object sender, ReceivedEventArgs e)
@@ -170,6 +171,9 @@ namespace RATCommunication.DataLink
 
         public async Task<List<byte>> RunQuery(List<byte> request, Predicate<List<byte>> validateQuery, int timeout)
         {
+            if (!_serialPort.IsOpen)
+                return new List<byte>();
+
             // clear queue
             while (_receivedData.TryDequeue(out byte[] result)) ;
             

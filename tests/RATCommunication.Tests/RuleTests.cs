@@ -254,4 +254,32 @@ namespace RATCommunication.Tests
             Assert.False(await provider.Update(new UpdateImage(image)));
         }
     }
+
+    public class SerialLinkTests
+    {
+        private static readonly List<byte> StatusQuery = new CommandBuilder().StatusCheckCommand();
+
+        [Fact]
+        public async Task OpenWhileOpen_QueuesEachReplyOnce()
+        {
+            using var device = new RatDevice.RatDevice();
+            var link = new SerialPortCommunicator { PortName = device.PortName };
+
+            Assert.True(link.Open());
+            Assert.True(link.Open());
+            // Every chunk until the link stays quiet, so a chunk queued twice would show.
+            List<byte> reply = await link.RunQuery(StatusQuery, query => false, 2000);
+            link.Close();
+
+            Assert.True(CRC.Check(reply.ToArray()));
+        }
+
+        [Fact]
+        public async Task PortThatWillNotOpen_JobReturnsFalse()
+        {
+            var provider = new CommunicationProvider { SerialPortName = "/dev/no-such-port" };
+
+            Assert.False(await provider.CheckStatus(new DeviceStatus()));
+        }
+    }
 }
