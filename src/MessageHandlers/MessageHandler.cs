@@ -220,6 +220,10 @@ namespace RATCommunication.MessageHandlers
                     // Characters outside ASCII are encoded as '?', so each character takes exactly
                     // one byte.
                     byte[] tempArray = Encoding.ASCII.GetBytes((string)property.GetValue(parameters));
+                    if (tempArray.Length > maxLength)
+                    {
+                        return;
+                    }
                     // Only as many bytes as the new value has are replaced. Any older, longer
                     // content after it stays in the block, and the length byte written below marks
                     // where the value ends.
@@ -229,9 +233,12 @@ namespace RATCommunication.MessageHandlers
                 }
                 else if (property.PropertyType == typeof(byte[]))
                 {
-                    // The array's own length decides how much is replaced. It is not compared with
-                    // MaxLength here.
+                    // The array's own length decides how much is replaced, up to MaxLength.
                     byte[] tempArray = (byte[])property.GetValue(parameters);
+                    if (tempArray.Length > maxLength)
+                    {
+                        return;
+                    }
                     data.RemoveRange(arrayOffset, tempArray.Length);
                     data.InsertRange(arrayOffset, tempArray);
                 }
@@ -317,7 +324,7 @@ namespace RATCommunication.MessageHandlers
             response.RemoveRange(response.Count - 4, 4);  // Remove crc32.
             if (response.Count != memoryLength)
             {
-                // On this path the link is not closed before returning.
+                _communicator.Close();
                 return false;
             }
             RetrievePropertyData(deviceInformation, response, memoryOffset, typeof(IDeviceInformation).GetProperty(nameof(IDeviceInformation.ServerAddress)));
@@ -387,11 +394,11 @@ namespace RATCommunication.MessageHandlers
             SetPropertyData(deviceInformation, response, memoryOffset, typeof(IDeviceInformation).GetProperty(nameof(IDeviceInformation.CommunicationInterface)));
             SetPropertyData(deviceInformation, response, memoryOffset, typeof(IDeviceInformation).GetProperty(nameof(IDeviceInformation.SimPinCode)));
             SetPropertyData(deviceInformation, response, memoryOffset, typeof(IDeviceInformation).GetProperty(nameof(IDeviceInformation.ServerPhoneNumber)));
-            // The patched block is written back at the same address it was read from. The reply
-            // only has to pass the length and crc check.
+            // The patched block is written back at the same address it was read from, and the
+            // device must acknowledge it.
             command = _commandBuilder.WriteByteCommand(memoryOffset, response);
             response = await _communicator.RunQuery(command, VerifyQuery);
-            if (response.Count < 5)
+            if (!_responseParser.ParseAcknowledge(response))
             {
                 _communicator.Close();
                 return false;
@@ -421,7 +428,7 @@ namespace RATCommunication.MessageHandlers
             SetPropertyData(deviceInformation, response, memoryOffset, typeof(IDeviceInformation).GetProperty(nameof(IDeviceInformation.ServerAddress)));
             command = _commandBuilder.WriteByteCommand(memoryOffset, response);
             response = await _communicator.RunQuery(command, VerifyQuery);
-            if (response.Count < 5)
+            if (!_responseParser.ParseAcknowledge(response))
             {
                 _communicator.Close();
                 return false;
@@ -445,12 +452,13 @@ namespace RATCommunication.MessageHandlers
             response.RemoveRange(response.Count - 4, 4);  // Remove crc32.
             if (response.Count != memoryLength)
             {
+                _communicator.Close();
                 return false;
             }
             SetPropertyData(deviceInformation, response, memoryOffset, typeof(IDeviceInformation).GetProperty(nameof(IDeviceInformation.MeasurementSchedule)));
             command = _commandBuilder.WriteByteCommand(memoryOffset, response);
             response = await _communicator.RunQuery(command, VerifyQuery);
-            if (response.Count < 5)
+            if (!_responseParser.ParseAcknowledge(response))
             {
                 _communicator.Close();
                 return false;
@@ -477,7 +485,7 @@ namespace RATCommunication.MessageHandlers
             SetPropertyData(deviceInformation, response, memoryOffset, typeof(IDeviceInformation).GetProperty(nameof(IDeviceInformation.ApnAddress)));
             command = _commandBuilder.WriteByteCommand(memoryOffset, response);
             response = await _communicator.RunQuery(command, VerifyQuery);
-            if (response.Count < 5)
+            if (!_responseParser.ParseAcknowledge(response))
             {
                 _communicator.Close();
                 return false;
@@ -550,9 +558,7 @@ namespace RATCommunication.MessageHandlers
         }
 
         /// <summary>
-        /// Same read-modify-write pattern as the device information upload, but with no short-frame
-        /// check before stripping. A reply shorter than five bytes would make RemoveRange throw
-        /// instead of returning false.
+        /// Same read-modify-write pattern as the device information upload.
         /// </summary>
         public async Task<bool> UploadConfiguration(ICalibrationParameters calibrationParameters)
         {
@@ -561,12 +567,18 @@ namespace RATCommunication.MessageHandlers
             byte memoryLength = 36;
             List<byte> command = _commandBuilder.ReadByteCommand(memoryOffset, memoryLength);
             List<byte> response = await _communicator.RunQuery(command, VerifyQuery);
+            if (response.Count < 5)
+            {
+                _communicator.Close();
+                return false;
+            }
             await Task.Delay(1000);
 
             response.RemoveRange(0, 1); // Remove arguments.
             response.RemoveRange(response.Count - 4, 4);  // Remove crc32.
             if (response.Count != memoryLength)
             {
+                _communicator.Close();
                 return false;
             }
             SetPropertyData(calibrationParameters, response, memoryOffset, typeof(ICalibrationParameters).GetProperty(nameof(ICalibrationParameters.VRatioPositive)));
@@ -578,22 +590,31 @@ namespace RATCommunication.MessageHandlers
             SetPropertyData(calibrationParameters, response, memoryOffset, typeof(ICalibrationParameters).GetProperty(nameof(ICalibrationParameters.S2Positive)));
             SetPropertyData(calibrationParameters, response, memoryOffset, typeof(ICalibrationParameters).GetProperty(nameof(ICalibrationParameters.ROff3Positive)));
             SetPropertyData(calibrationParameters, response, memoryOffset, typeof(ICalibrationParameters).GetProperty(nameof(ICalibrationParameters.S3Positive)));
-            // The write replies are not inspected, so true here means both blocks were read and
-            // written, not that the device acknowledged them.
             command = _commandBuilder.WriteByteCommand(memoryOffset, response);
             response = await _communicator.RunQuery(command, VerifyQuery);
+            if (!_responseParser.ParseAcknowledge(response))
+            {
+                _communicator.Close();
+                return false;
+            }
             await Task.Delay(1000);
 
             memoryOffset = 0x0200;
             memoryLength = 36;
             command = _commandBuilder.ReadByteCommand(memoryOffset, memoryLength);
             response = await _communicator.RunQuery(command, VerifyQuery);
+            if (response.Count < 5)
+            {
+                _communicator.Close();
+                return false;
+            }
             await Task.Delay(500);
             
             response.RemoveRange(0, 1); // Remove arguments.
             response.RemoveRange(response.Count - 4, 4);  // Remove crc32.
             if (response.Count != memoryLength)
             {
+                _communicator.Close();
                 return false;
             }
             SetPropertyData(calibrationParameters, response, memoryOffset, typeof(ICalibrationParameters).GetProperty(nameof(ICalibrationParameters.VRatioNegative)));
@@ -607,6 +628,11 @@ namespace RATCommunication.MessageHandlers
             SetPropertyData(calibrationParameters, response, memoryOffset, typeof(ICalibrationParameters).GetProperty(nameof(ICalibrationParameters.S3Negative)));
             command = _commandBuilder.WriteByteCommand(memoryOffset, response);
             response = await _communicator.RunQuery(command, VerifyQuery);
+            if (!_responseParser.ParseAcknowledge(response))
+            {
+                _communicator.Close();
+                return false;
+            }
             await Task.Delay(500);
             _communicator.Close();
             return true;
@@ -626,6 +652,10 @@ namespace RATCommunication.MessageHandlers
             List<byte> response = await _communicator.RunQuery(command, VerifyQuery);
             await Task.Delay(500);
             _communicator.Close();
+            if (response.Count < 5)
+            {
+                return false;
+            }
             response.RemoveRange(0, 1); // Remove arguments.
             response.RemoveRange(response.Count - 4, 4);  // Remove crc32.
             if (response.Count != memoryLength)
@@ -679,7 +709,7 @@ namespace RATCommunication.MessageHandlers
             SetPropertyData(channelConfiguration, response, 0, typeof(IChannelConfiguration).GetProperty(nameof(IChannelConfiguration.BottomR2Limit)));
             command = _commandBuilder.WriteByteCommand(memoryOffset, response);
             response = await _communicator.RunQuery(command, VerifyQuery);
-            if (response.Count < 5)
+            if (!_responseParser.ParseAcknowledge(response))
             {
                 _communicator.Close();
                 return false;

@@ -83,6 +83,9 @@ namespace RATCommunication.Tests
             changed.ChannelCount = 2;
             changed.ServerAddress = "backup.example.org";
             changed.CommunicationMode = CommunicationMode.Continuous;
+            // Values too long for their fields leave the device's values as they were.
+            changed.ServerPhoneNumber = new string('9', 30);
+            changed.MeasurementSchedule = new byte[13];
             Assert.True(await _provider.UploadConfiguration(changed));
             var read = new DeviceInformation();
 
@@ -92,6 +95,8 @@ namespace RATCommunication.Tests
             Assert.Equal(4, read.ChannelCount);
             Assert.Equal("backup.example.org", read.ServerAddress);
             Assert.Equal(CommunicationMode.Continuous, read.CommunicationMode);
+            Assert.Equal("+48123456789", read.ServerPhoneNumber);
+            Assert.Equal(Settings("RAT-0042").MeasurementSchedule, read.MeasurementSchedule);
         }
 
         [Fact]

@@ -1,4 +1,9 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using RATCommunication.DataLink;
 using RATCommunication.Device;
 
 namespace RATCommunication.Tests
@@ -126,5 +131,27 @@ namespace RATCommunication.Tests
         public MemoryStream DataStream { get; }
         public int Progress { get; set; }
         public bool IsCommunicationModeRequired { get; set; }
+    }
+
+    /// <summary>
+    /// A link that counts how often it was opened and closed. With AnswerReads it answers each
+    /// memory read with zeros; every other query gets Reply, or nothing when Reply is empty.
+    /// </summary>
+    class ScriptedCommunicator : ICommunicator
+    {
+        public int Opened;
+        public int Closed;
+        public bool AnswerReads;
+        public byte[] Reply = new byte[0];
+
+        public bool Open() { Opened++; return true; }
+        public void Close() { Closed++; }
+        public Task<List<byte>> RunQuery(List<byte> request, Predicate<List<byte>> validateQuery) => RunQuery(request, validateQuery, 0);
+
+        public Task<List<byte>> RunQuery(List<byte> request, Predicate<List<byte>> validateQuery, int timeout)
+        {
+            byte[] payload = AnswerReads && request[0] == 'b' ? new byte[1 + request[3]] : Reply;
+            return Task.FromResult(payload.Length == 0 ? new List<byte>() : payload.Concat(BitConverter.GetBytes(CRC.Calculate(payload))).ToList());
+        }
     }
 }

@@ -214,24 +214,12 @@ namespace RATCommunication.Tests
 
     public class UpdateRuleTests
     {
-        /// <summary>
-        /// A link that only counts how often it was opened.
-        /// </summary>
-        private class CountingCommunicator : ICommunicator
-        {
-            public int Opened;
-            public bool Open() { Opened++; return false; }
-            public void Close() { }
-            public Task<List<byte>> RunQuery(List<byte> request, Predicate<List<byte>> validateQuery) => RunQuery(request, validateQuery, 0);
-            public Task<List<byte>> RunQuery(List<byte> request, Predicate<List<byte>> validateQuery, int timeout) => Task.FromResult(new List<byte>());
-        }
-
         [Theory]
         [InlineData(false, 0x400)]
         [InlineData(true, 0x100 + 3)]
         public async Task ImageOfAWrongLength_IsRefusedBeforeThePortOpens(bool bootloader, int length)
         {
-            var communicator = new CountingCommunicator();
+            var communicator = new ScriptedCommunicator();
             var handler = new MessageHandler(communicator);
             var log = new List<string>();
             handler.ReportStatus += (sender, line) => log.Add(line);
@@ -252,6 +240,40 @@ namespace RATCommunication.Tests
             image[^1] ^= 0xFF;
 
             Assert.False(await provider.Update(new UpdateImage(image)));
+        }
+    }
+
+    public class HandlerErrorPathTests
+    {
+        [Fact]
+        public async Task ReadWithNoReply_ReturnsFalseAndClosesTheLink()
+        {
+            var communicator = new ScriptedCommunicator();
+            var handler = new MessageHandler(communicator);
+
+            Assert.False(await handler.UploadConfiguration(new CalibrationParameters()));
+            Assert.False(await handler.DownloadConfiguration(new ChannelConfiguration { ChannelNumber = 1 }));
+
+            Assert.Equal(2, communicator.Closed);
+        }
+
+        [Theory]
+        [InlineData(nameof(ICalibrationParameters))]
+        [InlineData(nameof(IChannelConfiguration))]
+        [InlineData(nameof(IDeviceInformation))]
+        public async Task WriteTheDeviceRefuses_ReturnsFalseAndClosesTheLink(string settings)
+        {
+            var communicator = new ScriptedCommunicator { AnswerReads = true, Reply = new byte[] { 0x15 } };
+            var handler = new MessageHandler(communicator);
+
+            Assert.False(settings switch
+            {
+                nameof(ICalibrationParameters) => await handler.UploadConfiguration(new CalibrationParameters()),
+                nameof(IChannelConfiguration) => await handler.UploadConfiguration(new ChannelConfiguration { ChannelNumber = 1 }),
+                _ => await handler.UploadConfiguration(new DeviceInformation()),
+            });
+
+            Assert.Equal(1, communicator.Closed);
         }
     }
 
