@@ -830,8 +830,8 @@ namespace RATCommunication.MessageHandlers
             }
             // The trailer is read in host byte order and is sent back to the device together with
             // the sector count in the confirmation command.
-            uint userDownloadNumber = BitConverter.ToUInt32(data, 0);
-            command = _commandBuilder.UpdateConfirmationCommand(packetCount, userDownloadNumber);
+            uint updateCRC = BitConverter.ToUInt32(data, 0);
+            command = _commandBuilder.UpdateConfirmationCommand(packetCount, updateCRC);
             response = await _communicator.RunQuery(command, VerifyQuery);
             ReportInformation("UpdateConfirmationCommand: " + BitConverter.ToString(command.ToArray()));
             ReportInformation("Response: " + BitConverter.ToString(response.ToArray()));
@@ -899,8 +899,8 @@ namespace RATCommunication.MessageHandlers
                 _communicator.Close();
                 return false;
             }
-            uint userDownloadNumber = BitConverter.ToUInt32(data, 0);
-            command = _commandBuilder.BootloaderUpdateConfirmationCommand(packetCount, userDownloadNumber);
+            uint updateCRC = BitConverter.ToUInt32(data, 0);
+            command = _commandBuilder.BootloaderUpdateConfirmationCommand(packetCount, updateCRC);
             response = await _communicator.RunQuery(command, VerifyQuery);
             ReportInformation("UpdateConfirmationCommand: " + BitConverter.ToString(command.ToArray()));
             ReportInformation("Response: " + BitConverter.ToString(response.ToArray()));
