@@ -150,15 +150,15 @@ namespace RATCommunication.MessageHandlers
                     var storageData = new T();
                     // Record i starts at i*64+1, so record 2 starts at 129; the first four bytes
                     // of each record are skipped.
-                    int bai = i * 64 + 1;
+                    int recordOffset = i * 64 + 1;
                     
-                    storageData.ChannelNumber = data[bai + 4];
+                    storageData.ChannelNumber = data[recordOffset + 4];
 
-                    storageData.GPIOStatus = data[bai + 5];
+                    storageData.GPIOStatus = data[recordOffset + 5];
 
                     // Little-endian status word; bit 0 is the general result flag and bits 1 to 9
                     // flag each value.
-                    ushort statusRegister = (ushort)(data[bai + 6] | data[bai + 7] << 8);
+                    ushort statusRegister = (ushort)(data[recordOffset + 6] | data[recordOffset + 7] << 8);
                     storageData.IsResultAvailable = (statusRegister & (1 << 0)) > 0 ? true : false;
                     storageData.IsContinuityVoltageResultAvailable = (statusRegister & (1 << 1)) > 0 ? true : false;
                     storageData.IsInsulationVoltage1ResultAvailable = (statusRegister & (1 << 2)) > 0 ? true : false;
@@ -172,55 +172,55 @@ namespace RATCommunication.MessageHandlers
 
                     DateTime baseDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     // Seconds since the Unix epoch, read as UTC.
-                    storageData.MeasurementDate = baseDate.AddSeconds(BitConverter.ToUInt32(dataArray, bai + 8));
+                    storageData.MeasurementDate = baseDate.AddSeconds(BitConverter.ToUInt32(dataArray, recordOffset + 8));
 
                     // A value is read only when both bit 0 and its own bit are set; otherwise
                     // float.MinValue marks it as absent.
                     if (storageData.IsResultAvailable && storageData.IsContinuityVoltageResultAvailable)
-                        storageData.ContinuityVoltage = BitConverter.ToSingle(dataArray, bai + 12);
+                        storageData.ContinuityVoltage = BitConverter.ToSingle(dataArray, recordOffset + 12);
                     else
                         storageData.ContinuityVoltage = float.MinValue;
 
                     if (storageData.IsResultAvailable && storageData.IsInsulationVoltage1ResultAvailable)
-                        storageData.InsulationVoltage1 = BitConverter.ToSingle(dataArray, bai + 16);
+                        storageData.InsulationVoltage1 = BitConverter.ToSingle(dataArray, recordOffset + 16);
                     else
                         storageData.InsulationVoltage1 = float.MinValue;
 
 
                     if (storageData.IsResultAvailable && storageData.IsInsulationVoltage2ResultAvailable)
-                        storageData.InsulationVoltage2 = BitConverter.ToSingle(dataArray, bai + 20);
+                        storageData.InsulationVoltage2 = BitConverter.ToSingle(dataArray, recordOffset + 20);
                     else
                         storageData.InsulationVoltage2 = float.MinValue;
 
                     if (storageData.IsResultAvailable && storageData.IsContinuityResistancePositiveResultAvailable)
-                        storageData.ContinuityResistancePositive = BitConverter.ToSingle(dataArray, bai + 24);
+                        storageData.ContinuityResistancePositive = BitConverter.ToSingle(dataArray, recordOffset + 24);
                     else
                         storageData.ContinuityResistancePositive = float.MinValue;
 
 
                     if (storageData.IsResultAvailable && storageData.IsContinuityResistanceNegativeResultAvailable)
-                        storageData.ContinuityResistanceNegative = BitConverter.ToSingle(dataArray, bai + 28);
+                        storageData.ContinuityResistanceNegative = BitConverter.ToSingle(dataArray, recordOffset + 28);
                     else
                         storageData.ContinuityResistanceNegative = float.MinValue;
 
 
                     if (storageData.IsResultAvailable && storageData.IsInsulationResistance1PositiveResultAvailable)
-                        storageData.InsulationResistance1Positive = BitConverter.ToSingle(dataArray, bai + 32);
+                        storageData.InsulationResistance1Positive = BitConverter.ToSingle(dataArray, recordOffset + 32);
                     else
                         storageData.InsulationResistance1Positive = float.MinValue;
 
                     if (storageData.IsResultAvailable && storageData.IsInsulationResistance1NegativeResultAvailable)
-                        storageData.InsulationResistance1Negative = BitConverter.ToSingle(dataArray, bai + 36);
+                        storageData.InsulationResistance1Negative = BitConverter.ToSingle(dataArray, recordOffset + 36);
                     else
                         storageData.InsulationResistance1Negative = float.MinValue;
 
                     if (storageData.IsResultAvailable && storageData.IsInsulationResistance2PositiveResultAvailable)
-                        storageData.InsulationResistance2Positive = BitConverter.ToSingle(dataArray, bai + 40);
+                        storageData.InsulationResistance2Positive = BitConverter.ToSingle(dataArray, recordOffset + 40);
                     else
                         storageData.InsulationResistance2Positive = float.MinValue;
 
                     if (storageData.IsResultAvailable && storageData.IsInsulationResistance2NegativeResultAvailable)
-                        storageData.InsulationResistance2Negative = BitConverter.ToSingle(dataArray, bai + 44);
+                        storageData.InsulationResistance2Negative = BitConverter.ToSingle(dataArray, recordOffset + 44);
                     else
                         storageData.InsulationResistance2Negative = float.MinValue;
 
