@@ -124,7 +124,7 @@ namespace RATCommunication.DataLink
             byte[] buffer = new byte[256];
 
             Action handleReading = null;
-            handleReading = new Action(() =>
+            handleReading = () =>
             {
                 if (!_isRunning)
                 {
@@ -132,7 +132,7 @@ namespace RATCommunication.DataLink
                     return;
                 }
                 
-                _serialPort.BaseStream.BeginRead(buffer, 0, buffer.Length, new AsyncCallback((ar) =>
+                _serialPort.BaseStream.BeginRead(buffer, 0, buffer.Length, ar =>
                 {
                     try
                     {
@@ -158,8 +158,8 @@ namespace RATCommunication.DataLink
                     
                     // Starts the next read only after this one completes, so reads never overlap.
                     handleReading();
-                }), null);
-            });
+                }, null);
+            };
 
             handleReading();
         }

@@ -819,7 +819,7 @@ namespace RATCommunication.MessageHandlers
                 packetCount++;
                 // Progress is taken before i advances, so it shows the share already sent. With 3
                 // sectors it goes 0, 33, 66, and the final 100 is set only after confirmation.
-                updateInformation.Progress = (int)((double)i / (double)(updateInformation.DataStream.Length - 4) * 100);
+                updateInformation.Progress = (int)((double)i / (updateInformation.DataStream.Length - 4) * 100);
                 i += 0x400;
             }
             // Read remaining part
@@ -890,7 +890,7 @@ namespace RATCommunication.MessageHandlers
                 }
                 packetCount++;
 
-                bootloaderUpdateInformation.Progress = (int)((double)i / (double)(bootloaderUpdateInformation.DataStream.Length - 4) * 100);
+                bootloaderUpdateInformation.Progress = (int)((double)i / (bootloaderUpdateInformation.DataStream.Length - 4) * 100);
                 i += 0x100;
             }
             // Read remaining part

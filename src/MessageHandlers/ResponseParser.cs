@@ -94,7 +94,7 @@ namespace RATCommunication.MessageHandlers
                 deviceStatus.BatteryVoltage = BitConverter.ToSingle(data.ToArray(), serialNumberLength+3);
 
                 // gsm signal strength
-                deviceStatus.GSMSignalStrength = (short)data[serialNumberLength + 7];
+                deviceStatus.GSMSignalStrength = data[serialNumberLength + 7];
 
                 return true;
             }
@@ -136,7 +136,7 @@ namespace RATCommunication.MessageHandlers
                     return false;
 
                 // The first byte is the record count and must be between 1 and 4.
-                short measurementCount = (short)data[0];
+                short measurementCount = data[0];
                 if (measurementCount > 4 || measurementCount < 1)
                     return false;
 
@@ -159,16 +159,16 @@ namespace RATCommunication.MessageHandlers
                     // Little-endian status word; bit 0 is the general result flag and bits 1 to 9
                     // flag each value.
                     ushort statusRegister = (ushort)(data[recordOffset + 6] | data[recordOffset + 7] << 8);
-                    storageData.IsResultAvailable = (statusRegister & (1 << 0)) > 0 ? true : false;
-                    storageData.IsContinuityVoltageResultAvailable = (statusRegister & (1 << 1)) > 0 ? true : false;
-                    storageData.IsInsulationVoltage1ResultAvailable = (statusRegister & (1 << 2)) > 0 ? true : false;
-                    storageData.IsInsulationVoltage2ResultAvailable = (statusRegister & (1 << 3)) > 0 ? true : false;
-                    storageData.IsContinuityResistancePositiveResultAvailable = (statusRegister & (1 << 4)) > 0 ? true : false;
-                    storageData.IsContinuityResistanceNegativeResultAvailable = (statusRegister & (1 << 5)) > 0 ? true : false;
-                    storageData.IsInsulationResistance1PositiveResultAvailable = (statusRegister & (1 << 6)) > 0 ? true : false;
-                    storageData.IsInsulationResistance1NegativeResultAvailable = (statusRegister & (1 << 7)) > 0 ? true : false;
-                    storageData.IsInsulationResistance2PositiveResultAvailable = (statusRegister & (1 << 8)) > 0 ? true : false;
-                    storageData.IsInsulationResistance2NegativeResultAvailable = (statusRegister & (1 << 9)) > 0 ? true : false;
+                    storageData.IsResultAvailable = (statusRegister & (1 << 0)) > 0;
+                    storageData.IsContinuityVoltageResultAvailable = (statusRegister & (1 << 1)) > 0;
+                    storageData.IsInsulationVoltage1ResultAvailable = (statusRegister & (1 << 2)) > 0;
+                    storageData.IsInsulationVoltage2ResultAvailable = (statusRegister & (1 << 3)) > 0;
+                    storageData.IsContinuityResistancePositiveResultAvailable = (statusRegister & (1 << 4)) > 0;
+                    storageData.IsContinuityResistanceNegativeResultAvailable = (statusRegister & (1 << 5)) > 0;
+                    storageData.IsInsulationResistance1PositiveResultAvailable = (statusRegister & (1 << 6)) > 0;
+                    storageData.IsInsulationResistance1NegativeResultAvailable = (statusRegister & (1 << 7)) > 0;
+                    storageData.IsInsulationResistance2PositiveResultAvailable = (statusRegister & (1 << 8)) > 0;
+                    storageData.IsInsulationResistance2NegativeResultAvailable = (statusRegister & (1 << 9)) > 0;
 
                     DateTime baseDate = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                     // Seconds since the Unix epoch, read as UTC.
